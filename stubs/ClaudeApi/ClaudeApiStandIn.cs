@@ -34,7 +34,10 @@ public sealed class ClaudeApiStandIn : IDisposable
             try { context = await _listener.GetContextAsync(); }
             catch (Exception) when (!_listener.IsListening) { return; }
             Interlocked.Increment(ref _requestCount);
-            (int status, string body) = Answer(context.Request);
+            // A body that cannot be read is answered 400, as the API does, and serving goes on.
+            (int status, string body) = (400, Error("invalid_request_error", "The request could not be read."));
+            try { (status, body) = Answer(context.Request); }
+            catch (Exception ex) when (ex is System.Text.Json.JsonException or InvalidOperationException or NullReferenceException) { }
             Console.WriteLine($"{context.Request.HttpMethod} {context.Request.Url!.AbsolutePath} -> {status}");
             byte[] bytes = Encoding.UTF8.GetBytes(body);
             context.Response.StatusCode = status;
@@ -51,9 +54,7 @@ public sealed class ClaudeApiStandIn : IDisposable
         if (string.IsNullOrEmpty(request.Headers["x-api-key"]))
             return (401, Error("authentication_error", "x-api-key header is required."));
 
-        JsonNode body;
-        try { body = JsonNode.Parse(new StreamReader(request.InputStream).ReadToEnd()); }
-        catch (System.Text.Json.JsonException) { body = null; }
+        JsonNode body = JsonNode.Parse(new StreamReader(request.InputStream).ReadToEnd());
         if (body?["model"] == null || body["messages"] is not JsonArray { Count: > 0 } messages)
             return (400, Error("invalid_request_error", "model and messages are required."));
 

@@ -108,7 +108,7 @@ namespace Autodesk.Revit.DB
 
     public static class HostObjectUtils
     {
-        /// <summary>The face of each wall piece on the given side.</summary>
+        /// <summary>The face of each wall piece on the given side: +V (exterior) or -V (interior).</summary>
         public static IList<Reference> GetSideFaces(HostObject hostObject, ShellLayerType side) =>
             ((Wall)hostObject).Pieces().Select(p => p.Faces.ElementAt(side == ShellLayerType.Exterior ? 3 : 2).Reference).ToList();
     }

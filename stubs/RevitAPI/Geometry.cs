@@ -152,7 +152,8 @@ public class FaceArray : IEnumerable<Face>
 }
 
 /// <summary>
-/// A box solid: corner O and three perpendicular edges U, V, W (U x V along W). Its six faces look out.
+/// A box solid: corner O and three perpendicular edges U, V, W (U x V along W). Its six faces look
+/// out, in the order -U, +U, -V, +V, -W, +W.
 /// </summary>
 public class Solid : GeometryObject
 {
