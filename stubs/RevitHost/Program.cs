@@ -18,10 +18,10 @@ if (args.Length < 2)
 
 UIDocument uiDocument = ModelFile.Open(args[0]);
 Document doc = uiDocument.Document;
+XElement manifest = XDocument.Load(Path.Combine(AppContext.BaseDirectory, "RevitAI.addin")).Root!;
 foreach (string text in args.Skip(1))
 {
-    XElement addIn = XDocument.Load(Path.Combine(AppContext.BaseDirectory, "RevitAI.addin")).Root!
-        .Elements("AddIn").FirstOrDefault(a => (string)a.Element("Text") == text);
+    XElement addIn = manifest.Elements("AddIn").FirstOrDefault(a => (string)a.Element("Text") == text);
     if (addIn == null)
     {
         Console.Error.WriteLine($"RevitAI.addin registers no command with the Text '{text}'.");
@@ -59,6 +59,7 @@ string Describe(Element e)
 {
     string owner = doc.GetElement(e.OwnerViewId)?.Name;
     BoundingBoxXYZ box = e.get_BoundingBox(null);
+    List<double> offsets = (e as Dimension)?.Offsets.OrderBy(o => o).ToList();
     return e switch
     {
         ViewSheet sheet => $"sheet '{sheet.Name}'",
@@ -68,7 +69,7 @@ string Describe(Element e)
         Dimension d => $"dimension in '{owner}' along {box.Min} to {box.Max}: " + (d.Value is double value
             ? $"{value:F4} ft"
             : $"{d.References.Size} references, segments " + string.Join(" + ",
-                d.Offsets.OrderBy(o => o).Zip(d.Offsets.OrderBy(o => o).Skip(1), (a, b) => $"{b - a:F4}")) + " ft"),
+                offsets.Zip(offsets.Skip(1), (a, b) => $"{b - a:F4}")) + " ft"),
         ReferencePlane => $"reference plane from {box.Min} to {box.Max}",
         TextNote note => $"text note in '{owner}': '{note.Text}' at {note.Coord}",
         _ => $"{e.Category?.Name ?? e.GetType().Name} {e.Id}" + (owner == null ? "" : $" in '{owner}'"),
