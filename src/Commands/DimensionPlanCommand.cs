@@ -1771,7 +1771,7 @@ namespace RevitAI.Commands
 
             // Roofs come from the whole model, not only from this view.
             List<Solid> roofs = CollectRoofSolids(doc);
-            double floorZ = view.GenLevel?.Elevation ?? 0.0;
+            double floorZ = view.GenLevel?.ProjectElevation ?? 0.0;
             // Stairs more than 6 ft clear of the walls' box are ignored.
             double margin = 6.0;
             foreach (Element stair in new FilteredElementCollector(doc, view.Id)

@@ -5,8 +5,11 @@ namespace Autodesk.Revit.DB
 {
     public class Level : Element
     {
-        public double Elevation { get; internal set; }
-        public double ProjectElevation => Elevation;
+        /// <summary>Measured from the level type's elevation base, which lies ElevationBase below the project origin.</summary>
+        public double Elevation => ProjectElevation + ElevationBase;
+        /// <summary>Measured from the project origin, as geometry is.</summary>
+        public double ProjectElevation { get; internal set; }
+        internal double ElevationBase { get; set; }
     }
 
     public enum WallFunction { Interior, Exterior, Foundation, Retaining, Soffit, CoreShaft }

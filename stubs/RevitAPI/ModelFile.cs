@@ -8,7 +8,8 @@ using Autodesk.Revit.UI;
 namespace RevitStandIn;
 
 /// <summary>
-/// Opens a model file (JSON). Keys: project, units (IMPERIAL or METRIC); levels (name, elevation);
+/// Opens a model file (JSON). Keys: project, units (IMPERIAL or METRIC); levels (name, elevation from
+/// the project origin); elevationBase (how far below the project origin Level.Elevation is measured from);
 /// wallTypes (name, function, layers from the exterior in: width, core); walls (start and end [x, y]
 /// on the level, width, level, type, height, parameters); elements (category: a BuiltInCategory name
 /// or number; min and max [x, y, z]; level; view, for an element that a view owns; wall, for a door or
@@ -29,7 +30,10 @@ public static class ModelFile
 
         Dictionary<string, Level> levels = new Dictionary<string, Level>();
         foreach (JsonNode l in Items(model, "levels"))
-            levels[(string)l["name"]] = doc.Add(new Level { Name = (string)l["name"], Elevation = (double)l["elevation"] });
+            levels[(string)l["name"]] = doc.Add(new Level
+            {
+                Name = (string)l["name"], ProjectElevation = (double)l["elevation"], ElevationBase = (double?)model["elevationBase"] ?? 0.0,
+            });
         Level LevelOf(JsonNode node) => node["level"] == null ? null : levels[(string)node["level"]];
 
         Dictionary<string, WallType> wallTypes = new Dictionary<string, WallType>();
@@ -49,7 +53,7 @@ public static class ModelFile
             Level level = LevelOf(w);
             walls.Add(doc.Add(new Wall
             {
-                Line = Line.CreateBound(Point(w["start"], level.Elevation), Point(w["end"], level.Elevation)),
+                Line = Line.CreateBound(Point(w["start"], level.ProjectElevation), Point(w["end"], level.ProjectElevation)),
                 Width = (double)w["width"], Height = (double?)w["height"] ?? 10.0, LevelId = level.Id,
                 WallType = wallTypes[(string)w["type"]], ParameterList = Parameters(w),
                 Category = new Category(BuiltInCategory.OST_Walls, CategoryType.Model),

@@ -115,14 +115,20 @@ public class AutoDimensionTests
     }
 
     [Theory]
-    [InlineData(41.0, 44.1875)]
-    [InlineData(40.5, 40.375)]
-    public void AProjectingStairWidensTheOverallOnlyWhenMostlyUnderARoof(double roofEndX, double expectedWidth)
+    [InlineData(41.0, 0.0, 44.1875)]
+    [InlineData(40.5, 0.0, 40.375)]
+    [InlineData(41.0, 250.0, 44.1875)]
+    public void AProjectingStairWidensTheOverallOnlyWhenMostlyUnderARoof(double roofEndX, double elevationBase, double expectedWidth)
     {
         // The stair runs 3.75 ft past the right wall; a roof to x = 41 covers 12 of its 36 samples.
-        UIDocument ui = Open(m => Append(m["elements"],
-            JsonNode.Parse("{\"category\":\"OST_Stairs\",\"min\":[40.25,10,0],\"max\":[44,14,8]}"),
-            JsonNode.Parse($"{{\"category\":\"OST_Roofs\",\"min\":[-1,-1,10],\"max\":[{roofEndX},35,12]}}")));
+        // Roofs are found in model space whatever base the levels' elevations are read from.
+        UIDocument ui = Open(m =>
+        {
+            m["elevationBase"] = elevationBase;
+            Append(m["elements"],
+                JsonNode.Parse("{\"category\":\"OST_Stairs\",\"min\":[40.25,10,0],\"max\":[44,14,8]}"),
+                JsonNode.Parse($"{{\"category\":\"OST_Roofs\",\"min\":[-1,-1,10],\"max\":[{roofEndX},35,12]}}"));
+        });
 
         RunDimensioning(ui);
 
