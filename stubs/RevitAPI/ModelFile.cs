@@ -29,11 +29,9 @@ public static class ModelFile
         transaction.Start();
 
         Dictionary<string, Level> levels = new Dictionary<string, Level>();
+        double elevationBase = (double?)model["elevationBase"] ?? 0.0;
         foreach (JsonNode l in Items(model, "levels"))
-            levels[(string)l["name"]] = doc.Add(new Level
-            {
-                Name = (string)l["name"], ProjectElevation = (double)l["elevation"], ElevationBase = (double?)model["elevationBase"] ?? 0.0,
-            });
+            levels[(string)l["name"]] = doc.Add(new Level { Name = (string)l["name"], ProjectElevation = (double)l["elevation"], ElevationBase = elevationBase });
         Level LevelOf(JsonNode node) => node["level"] == null ? null : levels[(string)node["level"]];
 
         Dictionary<string, WallType> wallTypes = new Dictionary<string, WallType>();
