@@ -164,7 +164,7 @@ namespace RevitAI.Commands
 
             // --- Gather this story's envelope walls, straight from the model ---
             // The floor plan's own level elevation gives the story band; walls whose level
-            // falls outside it are neighbouring storeys showing through (task #9).
+            // falls outside it are neighbouring storeys showing through.
             ICollection<ElementId> wallIds = GetEnvelopeWallIds(doc, plan, logger);
 
             // --- Find overall exterior extents (ortho + angled corner points) ---
@@ -187,7 +187,7 @@ namespace RevitAI.Commands
                               "); aborting before any change was made.\n\nSee RevitAI.log for details." };
             }
 
-            // --- Task #13: suppress the overall width/depth if an angled wall runs past
+            // --- Suppress the overall width/depth if an angled wall runs past
             // the last straight exterior wall on that side. Jogs/windows/rooms still run. ---
             bool openLeft = t.LeftOpen(OPEN_SIDE_TOL_FEET), openRight = t.RightOpen(OPEN_SIDE_TOL_FEET);
             // A side is open when an angled wall's box passes its outermost straight face by more
@@ -237,14 +237,14 @@ namespace RevitAI.Commands
                 catch (Exception ex) { logger.Error("Could not disable crop on duplicated view", ex); }
 
                 // --- Callout cleanup: hide reference numbers/callout notes ---
-                // Task #14: done AFTER crop is disabled and BEFORE dimensioning.
+                // Done AFTER crop is disabled and BEFORE dimensioning.
                 int calloutCount = 0;
                 if (ENABLE_CALLOUT_CLEANUP)
                 { try { calloutCount = ClearReferenceMarkers(doc, dimView, logger); }
                   catch (Exception ex) { logger.Error("Callout cleanup failed; continuing with dimensioning.", ex); } }
 
                 // --- Record PRE-EXISTING reference planes BEFORE any dimensioning tool adds
-                //     helper ones, so "this run's helper planes" = the difference (task #6). ---
+                //     helper ones, so "this run's helper planes" = the difference. ---
                 HashSet<ElementId> preExistingPlanes = new HashSet<ElementId>(
                     new FilteredElementCollector(doc).OfClass(typeof(ReferencePlane)).ToElementIds());
 
@@ -265,7 +265,7 @@ namespace RevitAI.Commands
                     catch (Exception ex) { logger.Error("Jog dimensioning failed; overall dimensions kept.", ex); }
                 }
 
-                // --- Window dimensioning (task #11): centreline strings outside the
+                // --- Window dimensioning: centreline strings outside the
                 // wall faces on each side with exterior windows, coloured blue.
                 int windowCount = 0;
                 if (ENABLE_WINDOWS)
@@ -274,7 +274,7 @@ namespace RevitAI.Commands
                     catch (Exception ex) { logger.Error("Window dimensioning failed; other dimensions kept.", ex); }
                 }
 
-                // --- Room dimensioning (task #12): interior wall-face strings between
+                // --- Room dimensioning: interior wall-face strings between
                 // the exterior ends ---
                 int roomCount = 0;
                 if (ENABLE_ROOMS)
@@ -283,11 +283,11 @@ namespace RevitAI.Commands
                     catch (Exception ex) { logger.Error("Room dimensioning failed; other dimensions kept.", ex); }
                 }
 
-                // --- Task #6: hide ONLY this dimensioning pass's helper planes in OTHER views ---
+                // --- Hide ONLY this dimensioning pass's helper planes in OTHER views ---
                 try { HideToolHelperPlanes(doc, dimView, preExistingPlanes, logger); }
                 catch (Exception ex) { logger.Error("Hiding helper reference planes failed", ex); }
 
-                // --- Fit the dimension view's crop box to the dimensions (task #7) ---
+                // --- Fit the dimension view's crop box to the dimensions ---
                 try { FitCropToDimensions(doc, dimView, plan, logger); }
                 catch (Exception ex) { logger.Error("Crop fit to dimensions failed", ex); }
 
@@ -439,7 +439,7 @@ namespace RevitAI.Commands
         }
 
         /// <summary>
-        /// Opening bands per outward side (task #10): windows AND doors hosted in
+        /// Opening bands per outward side: windows AND doors hosted in
         /// the envelope walls, expanded by half a jamb each side. An opening whose
         /// plan box is at least as deep as it is wide sits on a vertical side
         /// (right when its centre lies right of the building centre, else left) and
@@ -1119,7 +1119,6 @@ namespace RevitAI.Commands
             // marker.
             if (aiViews.All(v => v.Id != thisRunView.Id)) aiViews.Add(thisRunView);
 
-            // Planes referenced by dimensions in any AI view are tool planes too.
             var aiViewIds = new HashSet<ElementId>();
             // Planes referenced by any AI view's dimensions are treated as tool planes, even if
             // they existed before this run.
