@@ -68,7 +68,7 @@ namespace RevitAI.Commands
 
         private static readonly bool ENABLE_CALLOUT_CLEANUP = true;
         private static readonly bool ENABLE_OVERALL = true;
-        private static readonly bool ENABLE_JUTS = true;
+        private static readonly bool ENABLE_JOGS = true;
         /// <summary>
         /// Window and room strings are off.
         /// </summary>
@@ -76,7 +76,7 @@ namespace RevitAI.Commands
         private static readonly bool ENABLE_ROOMS = false;
 
         private static readonly Color WINDOW_LINE_COLOR = new Color(0, 0, 255);
-        private static readonly Color JUT_LINE_COLOR = new Color(0, 0, 0);
+        private static readonly Color JOG_LINE_COLOR = new Color(0, 0, 0);
 
         /// <summary>
         /// Matched case-insensitively anywhere in the wall type name.
@@ -219,11 +219,11 @@ namespace RevitAI.Commands
             double winOffset   = WINDOW_OFFSET_PAPER_INCHES / 12.0 * plan.Scale;
 
             // --- Create dimensions ---
-            using (Transaction t2 = new Transaction(doc, "Auto Dimension Plan"))
+            using (Transaction transaction = new Transaction(doc, "Auto Dimension Plan"))
             {
                 // Everything runs in one transaction, so anything rethrown below rolls back the
                 // duplicate view, the dimensions and the sheet together.
-                t2.Start();
+                transaction.Start();
                 try
                 {
                 // --- Duplicate view so dimensions live on a separate AI view ---
@@ -259,7 +259,7 @@ namespace RevitAI.Commands
 
                 // ---  Jog Dimensions: outline strings on the four profile sides.
                 int jogCount = 0;
-                if (ENABLE_JUTS)
+                if (ENABLE_JOGS)
                 {
                     try { jogCount = CreateJogDimensions(doc, dimView, wallIds, t, jogOffset, DEFAULT_SNAP, logger); }
                     catch (Exception ex) { logger.Error("Jog dimensioning failed; overall dimensions kept.", ex); }
@@ -295,7 +295,7 @@ namespace RevitAI.Commands
                 // (e.g. "Level 1 Dimensions AI") ---
                 string sheetName = CreateSheetWithPlan(doc, dimView, logger);
 
-                t2.Commit();
+                transaction.Commit();
 
                 logger.Info($"Auto Dimension complete: {calloutCount} callout(s) cleared, {overallCount} overall + {jogCount} jog + {windowCount} window + {roomCount} room dim(s), view '{dimView.Name}', sheet '{sheetName}'.");
                 return new DimResult { RevitResult = Result.Succeeded, Success = true,
@@ -306,14 +306,14 @@ namespace RevitAI.Commands
             }
             catch
             {
-                if (t2.HasStarted())
+                if (transaction.HasStarted())
                 {
                     // Roll back, then rethrow so the caller reports the error.
-                    t2.RollBack();
+                    transaction.RollBack();
                 }
                 throw;
             }
-            } // using t2
+            } // using transaction
         }
 
         // --- Jogs: outline jog strings (4 faces) ---
@@ -522,11 +522,11 @@ namespace RevitAI.Commands
             if (edges.Count == 0) return breaks;
 
             // --- Sub-intervals between consecutive edge-end coordinates ---
-            var splints = new List<double>();
-            foreach (var e in edges) { splints.Add(e.lo); splints.Add(e.hi); }
-            splints.Sort();
+            var edgeEnds = new List<double>();
+            foreach (var e in edges) { edgeEnds.Add(e.lo); edgeEnds.Add(e.hi); }
+            edgeEnds.Sort();
             var sub = new List<double>();
-            foreach (double c in splints)
+            foreach (double c in edgeEnds)
             {
                 // Coordinates within eps of the last kept one are dropped, so each cluster keeps
                 // its first, smallest value.
@@ -1137,7 +1137,7 @@ namespace RevitAI.Commands
             if (toolPlanes.Count == 0) return;
 
             var ogs = new OverrideGraphicSettings();
-            ogs.SetProjectionLineColor(JUT_LINE_COLOR);
+            ogs.SetProjectionLineColor(JOG_LINE_COLOR);
             ogs.SetProjectionLinePatternId(LinePatternElement.GetSolidPatternId());
             foreach (View aiView in aiViews)
             {
