@@ -330,7 +330,7 @@ namespace RevitAI.Commands
         }
 
         private static List<(double level, double lo, double hi)> FacesAlong(List<JogFace> faces, char axis, int dir)
-            => faces.Where(f => f.Axis == axis && (int)f.Dir == dir)
+            => faces.Where(f => f.Axis == axis && f.Dir == dir)
                     .Select(f => (f.Snapped, f.PerpLo, f.PerpHi))
                     .ToList();
 
@@ -585,8 +585,8 @@ namespace RevitAI.Commands
                 if (worst < 0) return false;
                 // Gap neighbours are ignored, and with a level on neither side the platform
                 // becomes a gap. A tie between the two neighbours goes to the left one.
-                double? left = worst > 0 && !double.IsNaN(plats[worst - 1].level) ? plats[worst - 1].level : (double?)null;
-                double? right = worst < plats.Count - 1 && !double.IsNaN(plats[worst + 1].level) ? plats[worst + 1].level : (double?)null;
+                double? left = worst > 0 && !double.IsNaN(plats[worst - 1].level) ? plats[worst - 1].level : null;
+                double? right = worst < plats.Count - 1 && !double.IsNaN(plats[worst + 1].level) ? plats[worst + 1].level : null;
                 // Take the closest neighbour's level.
                 double chosen = left == null && right == null ? double.NaN
                               : left == null ? right.Value
@@ -917,7 +917,6 @@ namespace RevitAI.Commands
             int attached = 0;
             if (!double.IsInfinity(wMinX))
             {
-                double buffer = CROP_ATTACH_BUFFER_FEET;
                 double spanX = wMaxX - wMinX;
                 double spanY = wMaxY - wMinY;
                 foreach (Element el in new FilteredElementCollector(doc, view.Id).WhereElementIsNotElementType())
@@ -929,8 +928,8 @@ namespace RevitAI.Commands
                     if (bb == null) continue;
                     // Skips elements more than CROP_ATTACH_BUFFER_FEET (6 ft) clear of the walls'
                     // box.
-                    if (bb.Max.X < wMinX - buffer || bb.Min.X > wMaxX + buffer ||
-                        bb.Max.Y < wMinY - buffer || bb.Min.Y > wMaxY + buffer)
+                    if (bb.Max.X < wMinX - CROP_ATTACH_BUFFER_FEET || bb.Min.X > wMaxX + CROP_ATTACH_BUFFER_FEET ||
+                        bb.Max.Y < wMinY - CROP_ATTACH_BUFFER_FEET || bb.Min.Y > wMaxY + CROP_ATTACH_BUFFER_FEET)
                         continue;
                     // Also skips elements reaching farther out than the building's own span. With
                     // walls 40 ft across, anything extending more than 40 ft past a side is left
@@ -2059,7 +2058,7 @@ namespace RevitAI.Commands
         private sealed class JogFace
         {
             public char Axis;
-            public double Dir;
+            public int Dir;
             public double Raw;
             public double Snapped;
             public Reference Ref;
